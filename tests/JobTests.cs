@@ -5,7 +5,7 @@ namespace TDAi.Desktop.Tests;
 
 /// <summary>
 /// One test a job, through DesktopContext as Program starts it, on the 1920×1040 test screen. Each
-/// starts with no saved settings and ends with the menu's exit.
+/// starts with no saved settings and ends with ExitThread.
 /// </summary>
 public sealed class JobTests : IDisposable
 {
