@@ -296,6 +296,9 @@ sealed class ChatForm : Form
             };
             core.NavigationCompleted += (_, e) =>
             {
+                // A navigation cancelled in NavigationStarting (an external link) leaves the
+                // current page in place, so it is not a connection error.
+                if (e.WebErrorStatus is CoreWebView2WebErrorStatus.OperationCanceled) return;
                 if (!e.IsSuccess) ShowStatus("Не удалось открыть SOLNOZO-Ai. Проверьте подключение к интернету.", true);
                 else _error.Hide();
             };
