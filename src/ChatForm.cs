@@ -63,11 +63,11 @@ sealed class ChatForm : Form
             }
         };
         _pin = HeaderButton("●", "Поверх окон", (_, _) => _togglePin());
-        var full = HeaderButton("↗", "Полное окно", (_, _) => SetFullWindow(!_full));
+        var fullButton = HeaderButton("↗", "Полное окно", (_, _) => SetFullWindow(!_full));
         var collapseButton = HeaderButton("—", "Свернуть в Ai", (_, _) => _collapse());
         header.Controls.Add(title);
         header.Controls.Add(_pin);
-        header.Controls.Add(full);
+        header.Controls.Add(fullButton);
         header.Controls.Add(collapseButton);
 
         _error = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(28) };
@@ -282,10 +282,9 @@ sealed class ChatForm : Form
                 // Handled suppresses the built-in download UI. Cancelling the dialog aborts the
                 // download.
                 e.Handled = true;
-                var fileName = SafeFilename(e.ResultFilePath);
                 using var dialog = new SaveFileDialog
                 {
-                    FileName = fileName,
+                    FileName = SafeFilename(e.ResultFilePath),
                     Title = "Сохранить файл из SOLNOZO-Ai",
                     OverwritePrompt = true,
                     RestoreDirectory = true,
