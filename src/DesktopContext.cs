@@ -40,9 +40,9 @@ sealed class DesktopContext : ApplicationContext
         }
         _menu.Items.Add(appearance);
         var shortcut = new ToolStripMenuItem("Горячая клавиша");
-        foreach (var (id, item) in AppSettings.Hotkeys)
+        foreach (var (id, hotkey) in AppSettings.Hotkeys)
         {
-            var choice = new ToolStripMenuItem(item.Title, null, (_, _) => ChangeHotkey(id));
+            var choice = new ToolStripMenuItem(hotkey.Title, null, (_, _) => ChangeHotkey(id));
             _hotkeyChoices[id] = choice;
             shortcut.DropDownItems.Add(choice);
         }
