@@ -36,9 +36,9 @@ public sealed class BubbleFormTests
         using var bubble = new BubbleForm(() => { }, () => { }, point => moved = point, SystemIcons.Application) { Location = new Point(1836, 500) };
         bubble.Show();
         bubble.SetLauncherStyle("edge");
-        JobTests.Raise(bubble, "OnMouseDown", 5, 5);
-        JobTests.Raise(bubble, "OnMouseMove", -995, 5);
-        JobTests.Raise(bubble, "OnMouseUp", -995, 5);
+        DesktopContextTests.Raise(bubble, "OnMouseDown", 5, 5);
+        DesktopContextTests.Raise(bubble, "OnMouseMove", -995, 5);
+        DesktopContextTests.Raise(bubble, "OnMouseUp", -995, 5);
         Assert.Equal(new Point(0, 500), moved);
         Assert.Equal(new Point(0, 500), bubble.Location);
     }

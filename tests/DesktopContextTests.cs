@@ -4,14 +4,14 @@ using Microsoft.Win32;
 namespace TDAi.Desktop.Tests;
 
 /// <summary>
-/// One test a job, through DesktopContext as Program starts it, on the 1920×1040 test screen. Each
-/// starts with no saved settings and ends with ExitThread.
+/// What the program offers, a test each, through DesktopContext as Program starts it, on the
+/// 1920×1040 test screen. Each starts with no saved settings and ends with ExitThread.
 /// </summary>
-public sealed class JobTests : IDisposable
+public sealed class DesktopContextTests : IDisposable
 {
     DesktopContext? _context;
 
-    public JobTests() => AppSettingsTests.Reset();
+    public DesktopContextTests() => AppSettingsTests.Reset();
 
     public void Dispose()
     {
